@@ -53,7 +53,7 @@ internal sealed class BluetoothSession : IDisposable
             Task updates = ReportStateAsync(controls, linkedToken);
             await Task.WhenAny(reads, updates);
             lifetime.Cancel();
-            socket.Dispose();
+            socket?.Dispose();
             try { await Task.WhenAll(reads, updates); } catch (OperationCanceledException) { }
             Status?.Invoke("Disconnected. Reconnect when the Android companion is ready.");
         }
