@@ -9,7 +9,6 @@ public class SessionTests
     private const string State = """{"Wi-Fi":{"on":false},"Bluetooth":{"on":true}}""";
     private readonly BluetoothSession session = new();
     private readonly List<string> statuses = [];
-    private readonly TcpListener listener = new(IPAddress.Loopback, 0);
 
     private Task RunAsync(string deviceId) {
         session.Status += statuses.Add;
@@ -19,6 +18,7 @@ public class SessionTests
     [Fact]
     public async Task SwitchesRadiosForThePhoneUntilItCloses() {
         Environment.SetEnvironmentVariable("RADIOS", "Wi-Fi,Bluetooth");
+        TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
         Task run = RunAsync($"localhost:{((IPEndPoint)listener.LocalEndpoint).Port}");
         TcpClient phone = await listener.AcceptTcpClientAsync();
