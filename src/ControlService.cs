@@ -10,7 +10,7 @@ internal sealed class ControlService
 
     public async Task<IReadOnlyDictionary<string, ControlState>> RefreshAsync(CancellationToken cancellation) {
         radios = await Radio.GetRadiosAsync().AsTask(cancellation);
-        state = radios.ToDictionary(radio => radio.Name, radio => new ControlState(radio.State == RadioState.On));
+        state = radios.DistinctBy(radio => radio.Name).ToDictionary(radio => radio.Name, radio => new ControlState(radio.State == RadioState.On));
         return state;
     }
 

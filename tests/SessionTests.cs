@@ -17,7 +17,7 @@ public class SessionTests
 
     [Fact]
     public async Task SwitchesRadiosForThePhoneUntilItCloses() {
-        Environment.SetEnvironmentVariable("RADIOS", "Wi-Fi,Bluetooth");
+        Environment.SetEnvironmentVariable("RADIOS", "Wi-Fi,Bluetooth,Wi-Fi");
         TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
         Task run = RunAsync($"localhost:{((IPEndPoint)listener.LocalEndpoint).Port}");
