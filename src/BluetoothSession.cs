@@ -22,35 +22,35 @@ internal sealed class BluetoothSession : IDisposable
     public event Action<IReadOnlyDictionary<string, ControlState>>? State;
 
     public async Task RunAsync(string deviceId, ControlService controls) {
-        CancellationToken linkedToken = lifetime.Token;
+        CancellationToken cancellation = lifetime.Token;
         try {
             Status?.Invoke("Connecting to the paired Android device…");
-            device = await BluetoothDevice.FromIdAsync(deviceId).AsTask(linkedToken);
-            linkedToken.ThrowIfCancellationRequested();
+            device = await BluetoothDevice.FromIdAsync(deviceId).AsTask(cancellation);
+            cancellation.ThrowIfCancellationRequested();
             if (device is null)
                 throw new InvalidOperationException("Windows could not access this paired Bluetooth device.");
             if (!device.DeviceInformation.Pairing.IsPaired)
                 throw new InvalidOperationException("This device is no longer paired. Pair it in Windows first.");
             RfcommDeviceServicesResult result = await device
                 .GetRfcommServicesForIdAsync(RfcommServiceId.FromUuid(ServiceUuid), BluetoothCacheMode.Uncached)
-                .AsTask(linkedToken);
-            linkedToken.ThrowIfCancellationRequested();
+                .AsTask(cancellation);
+            cancellation.ThrowIfCancellationRequested();
             if (result.Error != BluetoothError.Success || result.Services.Count != 1)
                 throw new InvalidOperationException("Open Amazing Keyboard on Android, connect this PC by Bluetooth HID, and enable the companion connection. Then try again.");
             service = result.Services[0];
             socket = new StreamSocket();
-            using (CancellationTokenRegistration cancellationRegistration = linkedToken.Register(() => socket?.Dispose())) {
+            using (CancellationTokenRegistration cancellationRegistration = cancellation.Register(() => socket?.Dispose())) {
                 await socket.ConnectAsync(service.ConnectionHostName, service.ConnectionServiceName,
                     SocketProtectionLevel.BluetoothEncryptionAllowNullAuthentication);
             }
-            linkedToken.ThrowIfCancellationRequested();
+            cancellation.ThrowIfCancellationRequested();
             input = socket.InputStream.AsStreamForRead();
             output = socket.OutputStream.AsStreamForWrite();
             Status?.Invoke($"Connected to {device.Name} over encrypted Bluetooth.");
-            IReadOnlyDictionary<string, ControlState> initial = await controls.RefreshAsync(linkedToken);
-            await PushStateAsync(initial, linkedToken);
-            Task reads = ReadRequestsAsync(controls, linkedToken);
-            Task updates = ReportStateAsync(controls, linkedToken);
+            IReadOnlyDictionary<string, ControlState> initial = await controls.RefreshAsync(cancellation);
+            await PushStateAsync(initial, cancellation);
+            Task reads = ReadRequestsAsync(controls, cancellation);
+            Task updates = ReportStateAsync(controls, cancellation);
             await Task.WhenAny(reads, updates);
             lifetime.Cancel();
             socket?.Dispose();
